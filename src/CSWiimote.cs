@@ -28,9 +28,9 @@ namespace WiimoteHandler {
         public int LEDStatus {
             get { return nLEDStatus; }
             set {
-                // Only the four low bits are kept, one per light, so 17 becomes 1 and -1 stays -1.
+                // Only the four low bits are kept, one per light, so 17 becomes 1 and -1 becomes 15.
                 // Throws if called before Connect has set wm.
-                value %= 16;
+                value &= 15;
                 wm.SetLEDs(value);
                 nLEDStatus = value;
             }

@@ -64,6 +64,10 @@ public class WiimoteTests {
             Assert.True(wiimote.IsConnected());
             Assert.Equal(200, wiimote.BatteryState);
             Assert.Equal(1, wiimote.LEDStatus);
+            wiimote.LEDStatus = 17;
+            Assert.Equal(1, wiimote.LEDStatus);
+            wiimote.LEDStatus = -1;
+            Assert.Equal(15, wiimote.LEDStatus);
 
             File.AppendAllText(file, "B\n");
             File.AppendAllText(file, "\n");
