@@ -126,9 +126,11 @@ namespace WiimoteLib {
 
         private void Report(bool raise) {
             lock (sync) {
+                string text = line.ToString();
+                line.Clear();
                 object held = new ButtonState();
                 bool named = false;
-                foreach (string word in line.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)) {
+                foreach (string word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries)) {
                     if (byte.TryParse(word, out byte level)) {
                         battery = level;
                     } else if (typeof(ButtonState).GetField(word) is FieldInfo field) {
@@ -136,8 +138,7 @@ namespace WiimoteLib {
                         named = true;
                     }
                 }
-                if (named || line.ToString().Trim().Length == 0) buttons = (ButtonState)held;
-                line.Clear();
+                if (named || text.Trim().Length == 0) buttons = (ButtonState)held;
                 if (raise) Raise();
             }
         }
