@@ -43,18 +43,17 @@ namespace WiimoteHandler {
         }
 
         /// <summary>
-        /// Returns false when no controller is found or the library reports an error. Each
-        /// successful call adds the change handler again, so calling it twice delivers every change
-        /// twice.
+        /// Returns false when no controller is found or the library reports an error. A call while
+        /// connected changes nothing and returns true.
         /// </summary>
         public bool Connect() {
+            if (m_bIsConnected) return true;
             try {
                 if (wm == null) {
                     WiimoteCollection mWC = new WiimoteCollection();
                     mWC.FindAllWiimotes();
                     // Takes the first controller found; any others are ignored.
                     wm = mWC[0];
-                    wm.Connect();
                 }
 
                 wm.Connect();
