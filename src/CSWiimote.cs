@@ -109,8 +109,7 @@ namespace WiimoteHandler {
         /// the first callback argument.
         /// </summary>
         public void SetCallback(IntPtr funcPtr, IntPtr obj) {
-            WiiCallback deleg = System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(WiiCallback)) as WiiCallback;
-            SetCallback(deleg, obj);
+            SetCallback(System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer<WiiCallback>(funcPtr), obj);
         }
 
         public void SetCallback(WiiCallback aDelegate, IntPtr obj) {
